@@ -26,5 +26,16 @@ namespace Iris.SyncProvider.SyncServices
             command.CommandText = sql;
             return command;
         }
+
+        /// <summary>
+        /// Adds a parameter, so that values never become part of the SQL text.
+        /// </summary>
+        public static void AddParameter(DbCommand command, string name, object value)
+        {
+            DbParameter parameter = command.CreateParameter();
+            parameter.ParameterName = name;
+            parameter.Value = value ?? System.DBNull.Value;
+            command.Parameters.Add(parameter);
+        }
     }
 }
