@@ -1,14 +1,11 @@
 using System;
 using System.Text;
-using IrisAPIProvider;
 using System.Data.SqlServerCe;
 using System.Data.Common;
 using Corema.Data.Access;
 using Iris.SyncProvider.Properties;
 using Microsoft.Synchronization.Data;
-using Microsoft.Synchronization.Data.SqlServerCe;
 using System.Data;
-using Aster.Data.Rules;
 using System.IO;
 using System.Threading;
 using Corema.Data.Rules;
@@ -385,7 +382,7 @@ namespace Iris.SyncProvider
 
         public bool CheckIsSameCollecionId(System.Data.Common.DbConnection conn, int CollectionId)
         {
-            return false;
+            return SqlSyncHelper.GetCurrentCollectionId(conn) == CollectionId;
         }
 
         /// <summary>

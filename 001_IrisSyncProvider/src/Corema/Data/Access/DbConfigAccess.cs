@@ -26,9 +26,8 @@ namespace Corema.Data.Access
         {
             get
             {
-                using (DbCommand cmd = SqlDbHelper.CreateCommand(_connection, "SELECT SysValue FROM SysConfig WHERE SysKey = @SysKey"))
+                using (DbCommand cmd = SqlDbHelper.CreateCommand(_connection, "SELECT SysValue FROM SysConfig WHERE SysKey = @SysKey", "@SysKey", "SYNCVERSION"))
                 {
-                    SqlDbHelper.AddParameter(cmd, "@SysKey", "SYNCVERSION");
                     object value = cmd.ExecuteScalar();
                     return value == null || value == DBNull.Value ? null : value.ToString();
                 }
