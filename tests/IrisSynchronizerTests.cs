@@ -33,7 +33,7 @@ namespace Iris.Tests
             return path;
         }
 
-        private static string Query(DbPlatform platform, string path, string sql)
+        internal static string Query(DbPlatform platform, string path, string sql)
         {
             using (DbConnection conn = SqlDbHelper.CreateDbConnection(platform, path))
             {
