@@ -1,6 +1,4 @@
 using System;
-using Aster.Common.Log;
-using Corema.Common.Log;
 using Corema.Common;
 using Iris.Synchronizer;
 using GMap.NET;
