@@ -17,11 +17,8 @@ namespace Iris.SyncProvider.IrisAPIProvider
         public IrisAPIConnection(string userName, int collectionid)
         {
             _userName = userName;
-            CollectionId = collectionid;
             _baseAddress = new Uri(ConfigurationManager.AppSettings["IrisApiUrl"]);
         }
-
-        public int CollectionId { get; private set; }
 
         /// <summary>
         /// Logs in; a user the portal does not know gives a WebException.
