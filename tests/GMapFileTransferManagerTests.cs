@@ -16,7 +16,7 @@ namespace Iris.Tests
     {
         private static readonly RectLatLng Area = new RectLatLng(59.95, 10.70, 0.1, 0.05);
         private readonly List<string> _events = new List<string>();
-        private readonly string _cache = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        private static readonly string _cache = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 
         public GMapFileTransferManagerTests()
         {
@@ -69,7 +69,7 @@ namespace Iris.Tests
                 Assert.Equal(expected, IrisSynchronizerTests.Query(DbPlatform.WinMo, Path.Combine(device.Root, "Program Files/IrisPda/GMap.NET/TileDBv3/en/Data.sdf"),
                     "SELECT Zoom, COUNT(*) FROM Tiles GROUP BY Zoom"));
                 Assert.Contains("<MaxZoom>12</MaxZoom>", File.ReadAllText(Path.Combine(device.Root, "Program Files/IrisPda/MapSettings.xml")));
-                Assert.Contains("stage FileDownload Map download Completed! Duration: 0 seconds.", _events);
+                Assert.Contains(_events, e => e.StartsWith("stage FileDownload Map download Completed! Duration: "));
                 Assert.Contains("stage FileTransfer File transfer is completed!", _events);
 
                 File.Delete(Path.Combine(device.Root, "Program Files/IrisPda/MapSettings.xml"));
