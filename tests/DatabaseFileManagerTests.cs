@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Data.Common;
+using System.Diagnostics;
 using System.IO;
 using System.Text;
 using Iris.SyncProvider;
@@ -52,6 +53,28 @@ namespace Iris.Tests
                 Assert.False(fm.CopyFromPdaToWin32ToLocalFilePath(@"\IrisPda.sdf"));
                 Assert.False(after);
                 Assert.Equal(0, new FileInfo(fm.LocalFilePath).Length);
+            }
+        }
+
+        [Fact]
+        public void ACopyFailsWhenTheDeviceCannotOpenOrWriteTheFile()
+        {
+            using (DeviceFolder device = new DeviceFolder())
+            using (DatabaseFileManager fm = new DatabaseFileManager())
+            {
+                fm.CreateTemporaryDatabaseFile(DbPlatform.SqlCe);
+                IrisSyncException error = Assert.Throws<IrisSyncException>(() => fm.CopyFromPdaToWin32ToLocalFilePath(@"\IrisPda.sdf"));
+                Assert.Equal(IrisSyncState.CopyingDatabaseToWin32, error.SyncState);
+                Assert.False(File.Exists(fm.LocalFilePath));
+
+                File.WriteAllText(fm.LocalFilePath, new string('x', 100000));
+                error = Assert.Throws<IrisSyncException>(() => fm.CopyFromWin32ToPda(@"\No folder\IrisPda.sdf"));
+                Assert.Equal("Error creating the file on the device (error 2).", error.Message);
+
+                // A full device storage takes fewer bytes than it is given.
+                Process.Start("ln", "-s /dev/full " + Path.Combine(device.Root, "IrisPda.sdf")).WaitForExit();
+                error = Assert.Throws<IrisSyncException>(() => fm.CopyFromWin32ToPda(@"\IrisPda.sdf"));
+                Assert.Equal(IrisSyncState.CopyingDatabaseToPDA, error.SyncState);
             }
         }
 
@@ -125,9 +148,11 @@ namespace Iris.Tests
                 device.Put("IrisPda.cfg", "ApplicationClosedSafely=1\n");
                 Assert.False(DatabaseFileManager.MobileAppIsRunning(UploadMode.Upload, database));
 
-                // The first window is the shell's; the handheld's title is matched as a prefix.
-                device.Put("windows.txt", "Iris PDA\nStart\n");
+                // Every window is looked at, the first one too; the handheld's title is matched as a prefix.
+                device.Put("windows.txt", "Taskbar\nStart\n");
                 Assert.False(DatabaseFileManager.MobileAppIsRunningWithRapi());
+                device.Put("windows.txt", "Iris PDA\nStart\n");
+                Assert.True(DatabaseFileManager.MobileAppIsRunningWithRapi());
                 device.Put("windows.txt", "Taskbar\nStart\nIris PDA - Plants\n");
                 Assert.True(DatabaseFileManager.MobileAppIsRunningWithRapi());
             }

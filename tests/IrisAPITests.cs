@@ -26,12 +26,15 @@ namespace Iris.Tests
         [Fact]
         public void AQueryReturnsTheRowsThatSatisfyItsWhereClause()
         {
-            using (new ServerDatabase())
+            using (ServerDatabase server = new ServerDatabase())
             {
                 Assert.Equal(new[] { "1,7,1,1,Rosa,photo,False", "2,7,2,1,Tulipa,,False" },
                     Query("SELECT * FROM Plant_CF WHERE CollectionId = @CollectionId", new IrisAPIParameter("@CollectionId", 7)));
                 Assert.Equal(new[] { "Rosa" }, Query("SELECT PlantName FROM Plant_CF WHERE CollectionId = 7 AND GardenId < 2"));
                 Assert.Equal(2, Query("select * from Garden_CF").Length);
+
+                server.Execute("UPDATE Plant_CF SET PlantName = '' WHERE PlantId = 2");
+                Assert.Equal(new[] { "2" }, Query("SELECT PlantId FROM Plant_CF WHERE PlantName = @Name", new IrisAPIParameter("@Name", "")));
             }
         }
 

@@ -111,6 +111,11 @@ namespace Iris.Tests
                 server.Execute("UPDATE Basket SET Handled = 1");
                 Assert.Equal(SyncResult.Ok, NewSynchronizer().Synchronize("anna", 7, SyncMode.Normal, true, UploadMode.WinCeDevice, ""));
                 Assert.Equal(0, new IrisSynchronizer().RecordsUploaded);
+
+                // A sync whose file does not get back to the device has failed.
+                IrisSynchronizer cancelling = NewSynchronizer();
+                cancelling.FileManager.FileCopyProgress += (s, e) => e.Cancel = e.State == IrisSyncState.CopyingDatabaseToPDA;
+                Assert.Equal(SyncResult.Failed, cancelling.Synchronize("anna", 7, SyncMode.Normal, true, UploadMode.WinCeDevice, ""));
             }
         }
 

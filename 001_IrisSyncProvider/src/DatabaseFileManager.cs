@@ -111,7 +111,7 @@ namespace Iris.SyncProvider
         // returns true on success.
         public bool CopyFromPdaToWin32ToLocalFilePath(string deviceFilePath)
         {
-            int hfile = 0;
+            int hfile = CeFileManager.CE_INVALID_HANDLE;
 
             try
             {
@@ -122,8 +122,12 @@ namespace Iris.SyncProvider
                 long fileSize = 0;
                 // CeFindFirstFile returns -1 when nothing matches, leaving fileSize at 0. Only the
                 // low 32 bits of the size are read.
-                if (CeFileManager.CeFindFirstFile(deviceFilePath, ref ceFileInfo) != -1)
+                int hfind = CeFileManager.CeFindFirstFile(deviceFilePath, ref ceFileInfo);
+                if (hfind != -1)
+                {
                     fileSize = ceFileInfo.nFileSizeLow;
+                    CeFileManager.CeFindClose(hfind);
+                }
 
                 OnBeforeCopy(fileSize, BeforeCopyEventArgs.CopyDirection.FromPdaToWin32);
 
@@ -131,7 +135,7 @@ namespace Iris.SyncProvider
                           0, 0, CeFileManager.CE_OPEN_EXISTING, 
                           CeFileManager.CE_FILE_ATTRIBUTE_NORMAL, 0);
 
-                if (hfile == 0)
+                if (hfile == CeFileManager.CE_INVALID_HANDLE)
                     throw new Iris.SyncProvider.SyncServices.IrisSyncException(IrisSyncState.CopyingDatabaseToWin32, 
                         string.Format(Iris.SyncProvider.Properties.Resources.ErrorOpeningFileInDeviceForCopy, CeFileManager.CeRapiGetError()));
 
@@ -145,8 +149,9 @@ namespace Iris.SyncProvider
                     int totalBytesRead = 0;
 
                     // Stops when CeReadFile fails or reports zero bytes read, which marks end of
-                    // file.
-                    while (CeFileManager.CeReadFile(hfile, buffer, buffer.Length, out read, 0) == 1)
+                    // file. A failed read throws after the loop.
+                    int readResult;
+                    while ((readResult = CeFileManager.CeReadFile(hfile, buffer, buffer.Length, out read, 0)) == 1)
                     {
                         if (read == 0)
                             break;
@@ -163,6 +168,10 @@ namespace Iris.SyncProvider
                         fs.Write(buffer, 0, read);
                     }
 
+                    if (readResult != 1)
+                        throw new Iris.SyncProvider.SyncServices.IrisSyncException(IrisSyncState.CopyingDatabaseToWin32,
+                            string.Format(Iris.SyncProvider.Properties.Resources.ErrorReadingFileInDevice, CeFileManager.CeRapiGetError()));
+
                     fs.Close();
                     OnAfterCopy();
 
@@ -171,7 +180,7 @@ namespace Iris.SyncProvider
             }
             finally
             {
-                if (hfile != 0)
+                if (hfile != CeFileManager.CE_INVALID_HANDLE)
                     CeFileManager.CeCloseHandle(hfile);
 
                 CeFileManager.CeRapiUninit();
@@ -199,7 +208,7 @@ namespace Iris.SyncProvider
 
             OnBeforeCopy(fi.Length, BeforeCopyEventArgs.CopyDirection.FromWin32ToPda);
 
-            int hfile = 0;
+            int hfile = CeFileManager.CE_INVALID_HANDLE;
 
             try
             {
@@ -208,7 +217,7 @@ namespace Iris.SyncProvider
                     CeFileManager.CE_GENERIC_WRITE, 0, 0, 2,
                         CeFileManager.CE_FILE_ATTRIBUTE_NORMAL, 0);
 
-                if (hfile == 0)
+                if (hfile == CeFileManager.CE_INVALID_HANDLE)
                     throw new Iris.SyncProvider.SyncServices.IrisSyncException(IrisSyncState.CopyingDatabaseToPDA,
                         string.Format(Iris.SyncProvider.Properties.Resources.ErrorCreatingFileInDevice, CeFileManager.CeRapiGetError()));
 
@@ -222,7 +231,10 @@ namespace Iris.SyncProvider
                     while ((countRead = fs.Read(buffer, 0, 400096)) > 0)
                     {
                         int bytesWritten;
-                        CeFileManager.CeWriteFile(hfile, buffer, countRead, out bytesWritten, 0);
+                        // A failed or short write (e.g. full storage) stops the copy.
+                        if (CeFileManager.CeWriteFile(hfile, buffer, countRead, out bytesWritten, 0) == 0 || bytesWritten != countRead)
+                            throw new Iris.SyncProvider.SyncServices.IrisSyncException(IrisSyncState.CopyingDatabaseToPDA,
+                                string.Format(Iris.SyncProvider.Properties.Resources.ErrorWritingFileInDevice, CeFileManager.CeRapiGetError()));
                         totalBytesRead += bytesWritten;
                         // Progress is based on the bytes the device reports written, not the bytes
                         // read locally.
@@ -238,7 +250,7 @@ namespace Iris.SyncProvider
             }
             finally
             {
-                if (hfile != 0)
+                if (hfile != CeFileManager.CE_INVALID_HANDLE)
                     CeFileManager.CeCloseHandle(hfile);
 
                 CeFileManager.CeRapiUninit();
@@ -446,7 +458,6 @@ namespace Iris.SyncProvider
                 string appTitleToFind = Iris.SyncProvider.Properties.Resources.MobileAppName;
 
                 IntPtr hWnd = CeFileManager.CeGetWindow(IntPtr.Zero, CeFileManager.CeGetWindowCmd.GW_CHILD);
-                hWnd = CeFileManager.CeGetWindow(hWnd, CeFileManager.CeGetWindowCmd.GW_HWNDNEXT);
 
                 while (hWnd != IntPtr.Zero)
                 {                    
@@ -514,8 +525,8 @@ namespace Iris.SyncProvider
             {
                 // Max Database Size is in megabytes. It is raised so that databases larger than
                 // the engine's default limit can still be opened for shrinking.
-                SqlCeEngine sqlCE = new SqlCeEngine(string.Format("Data Source={0}; Max Database Size=4090", databasePath));
-                sqlCE.Shrink();
+                using (SqlCeEngine sqlCE = new SqlCeEngine(string.Format("Data Source={0}; Max Database Size=4090", databasePath)))
+                    sqlCE.Shrink();
             }
         }
     }

@@ -543,7 +543,6 @@ namespace Iris.SyncProvider
                     if (checkinboxstatus)
                     {
                         checkresult = CheckInboxStatus(ceConnection, inbox);
-                        OnProcessFinished(!checkresult);
                         if (!checkresult) //User cancelled operation from a window where he can decide 
                         {
                             return SyncResult.Cancelled;
@@ -586,6 +585,9 @@ namespace Iris.SyncProvider
                             if (uploadMode == UploadMode.WinCeDevice)
                             {
                                 checkresult = FileManager.CopyFromWin32ToPda(devicePath);
+                                // The device keeps its old database when the copy does not end.
+                                if (!checkresult)
+                                    return SyncResult.Failed;
                             }
                             else
                             {

@@ -4,7 +4,7 @@ using Mono.Data.Sqlite;
 
 namespace System.Data.SqlServerCe
 {
-    public class SqlCeEngine
+    public class SqlCeEngine : IDisposable
     {
         private readonly string _connectionString;
 
@@ -26,6 +26,13 @@ namespace System.Data.SqlServerCe
                 connection.Open();
                 command.ExecuteNonQuery();
             }
+        }
+
+        /// <summary>
+        /// Nothing is held between calls: each call opens and closes its own connection.
+        /// </summary>
+        public void Dispose()
+        {
         }
     }
 }

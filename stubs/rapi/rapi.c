@@ -244,7 +244,10 @@ int CeFindFirstFile(const uint16_t *file_name, CE_FIND_DATA *data)
     return handle;
 }
 
-/* Opens a device file; creation 3 opens an existing one, any other value creates or truncates. */
+/*
+ * Opens a device file; creation 3 opens an existing one, any other value creates or truncates.
+ * Returns -1 (INVALID_HANDLE_VALUE) when the file cannot be opened.
+ */
 int CeCreateFile(const uint16_t *file_name, uint32_t access, int share, int security, int creation,
                  int flags, int template_file)
 {
@@ -252,16 +255,19 @@ int CeCreateFile(const uint16_t *file_name, uint32_t access, int share, int secu
     FILE *file;
     int handle;
     if (!map_path(file_name, path, sizeof path, NULL, 0))
-        return 0;
+        return -1;
     file = fopen(path, creation == 3 ? ((access & 0x40000000) ? "r+b" : "rb") : "w+b");
     if (file == NULL)
     {
         last_error = errno == ENOENT ? ERROR_FILE_NOT_FOUND : errno;
-        return 0;
+        return -1;
     }
     handle = new_handle((void **)files, file);
     if (handle == 0)
+    {
         fclose(file);
+        return -1;
+    }
     return handle;
 }
 

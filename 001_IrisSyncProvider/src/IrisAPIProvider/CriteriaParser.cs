@@ -62,11 +62,11 @@ namespace Iris.SyncProvider.IrisAPIProvider
                 // -1 and the assignment throws.
                 int index = _tokens.IndexOf(param.ParameterName);
 
-                // An empty value becomes the literal '' so the token still exists and the
-                // four-token stride stays aligned.
+                // An empty value becomes an empty token, which equals an empty column. The token
+                // still exists, so the four-token stride stays aligned.
                 if (string.IsNullOrEmpty(param.Value.ToString()))
                 {
-                    _tokens[index] = "''";
+                    _tokens[index] = string.Empty;
                 }
                 else
                 {
