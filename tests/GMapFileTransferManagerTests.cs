@@ -62,7 +62,8 @@ namespace Iris.Tests
             using (DeviceFolder device = new DeviceFolder())
             {
                 device.Put("Program Files/IrisPda/IrisPda.exe", "");
-                Run(m => Export(m, 12, false), "stage Completed");
+                // A second start while the first export runs changes nothing in it.
+                Run(m => { Export(m, 12, false); Export(m, 10, false); }, "stage Completed");
 
                 string expected = string.Join(";", new[] { 10, 11, 12 }.Select(z => z + "," + BlankMapProvider.Instance.Projection.GetAreaTileList(Area, z, 0).Count));
                 Assert.Equal("10,1;11,2;12,4", expected);
@@ -99,6 +100,18 @@ namespace Iris.Tests
         {
             Run(m => Export(m, 16, false), "stage FileDownload", m => m.Cancel());
             Assert.StartsWith("stage FileDownload Map download Canceled! Overall progress: ", _events[_events.Count - 1]);
+
+            // A cancel while the tile cache is still being written stops the export too.
+            _events.Clear();
+            TileCacheComplete slowCache = null;
+            Run(m =>
+            {
+                slowCache = () => { Thread.Sleep(300); m.Cancel(); Thread.Sleep(1500); };
+                GMaps.Instance.OnTileCacheComplete += slowCache;
+                Export(m, 10, false);
+            }, "stage FileDownload");
+            GMaps.Instance.OnTileCacheComplete -= slowCache;
+            Assert.StartsWith("stage FileDownload Map download Canceled! Overall progress: 1 of 1 files", _events[_events.Count - 1]);
         }
 
         [Fact]

@@ -21,13 +21,13 @@ namespace FloriaAppManTerm
 
         static void Main(string[] args)
         {
-            // args[0] is read before the try, so running with no arguments throws here and is not
-            // logged by the catch below.
-            LoggingService.Info("FloriaAppManTerm: " + args[0]);
+            // With no arguments the command is empty: it is logged and does nothing.
+            string command = args.Length > 0 ? args[0] : string.Empty;
+            LoggingService.Info("FloriaAppManTerm: " + command);
            
             try
             {
-                if (args[0] == "SYNCH")
+                if (command == "SYNCH")
                 {
                     // Wait() blocks Main until the sync ends, and its failure arrives as an
                     // AggregateException, which the catch logs.
@@ -36,7 +36,7 @@ namespace FloriaAppManTerm
             }
             catch (Exception exp)
             {
-                LoggingService.Error(exp, "FloriaAppManTerm: EXCEPTION" + args[0]);
+                LoggingService.Error(exp, "FloriaAppManTerm: EXCEPTION" + command);
             }
         }
 

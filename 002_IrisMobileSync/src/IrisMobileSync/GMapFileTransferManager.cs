@@ -31,18 +31,18 @@ namespace IrisMobileSync
 
         #region Public
         /// <summary>
-        /// The setting, provider and flag fields are assigned before the busy check. A call made
-        /// while busy therefore replaces the values that the running chain reads later.
+        /// A call made while busy is ignored, so the running chain keeps the setting, provider and
+        /// flag that it was started with.
         /// </summary>
         public void StartFullDownloadAsync(RectLatLng area, MapSettings settings, MapSetting setting,
             GMapProvider provider, string cacheLocation, bool doNotTransferToDevice)
         {
+            if (IsBusy)
+                return;
             m_mapSetting = setting;
             m_mapSettings = settings;
             m_MapProvider = provider;
             m_DoNotTransferToDevice = doNotTransferToDevice;
-            if (IsBusy)
-                return;
 
             // Progress is raised before the worker starts, so listeners see the Loading stage at
             // once.
@@ -58,9 +58,9 @@ namespace IrisMobileSync
         /// </summary>
         public void StartFileTransferAsync(bool _doNotTransferToDevice)
         {
-            m_DoNotTransferToDevice = _doNotTransferToDevice;
             if (IsBusy)
                 return;
+            m_DoNotTransferToDevice = _doNotTransferToDevice;
 
             OnProgressChanged(ProcessStage.Loading, IrisResource.WaitMessage, string.Empty);
             m_StartTime = System.DateTime.Now;
@@ -249,7 +249,7 @@ namespace IrisMobileSync
                     }
                 }
                 // Cancellation is recorded before the cache wait. The wait loop below also stops
-                // on a cancel request.
+                // on a cancel request and records it.
                 if (worker.CancellationPending)
                 {
                     e.Cancel = true;
@@ -261,7 +261,10 @@ namespace IrisMobileSync
                 {
                     Thread.Sleep(1000);
                     if (worker.CancellationPending)
+                    {
+                        e.Cancel = true;
                         break;
+                    }
 
                     Thread.Sleep(1000);
 
