@@ -123,7 +123,7 @@ namespace Iris.SyncProvider
                 // CeFindFirstFile returns -1 when nothing matches, leaving fileSize at 0. Only the
                 // low 32 bits of the size are read.
                 int hfind = CeFileManager.CeFindFirstFile(deviceFilePath, ref ceFileInfo);
-                if (hfind != -1)
+                if (hfind != CeFileManager.CE_INVALID_HANDLE)
                 {
                     fileSize = ceFileInfo.nFileSizeLow;
                     CeFileManager.CeFindClose(hfind);
@@ -228,7 +228,7 @@ namespace Iris.SyncProvider
                     bool cancel = false;
                     int totalBytesRead = 0;
 
-                    while ((countRead = fs.Read(buffer, 0, 400096)) > 0)
+                    while ((countRead = fs.Read(buffer, 0, buffer.Length)) > 0)
                     {
                         int bytesWritten;
                         // A failed or short write (e.g. full storage) stops the copy.

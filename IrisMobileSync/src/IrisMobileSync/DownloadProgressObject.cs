@@ -40,7 +40,7 @@ namespace IrisMobileSync
         public static void AddFileCompleted()
         {
             OverallCompleted++;
-            OverallProgress = Convert.ToInt32(OverallCompleted * (ulong)100 / TotalTiles);
+            OverallProgress = Convert.ToInt32(OverallCompleted * 100 / TotalTiles);
             if (OverallProgress != 0)
                 EstimatedCompletionTime = new TimeSpan((System.DateTime.Now - startTime).Ticks * 100 / OverallProgress);
         }

@@ -200,7 +200,7 @@ namespace IrisMobileSync
             {
                 for (int i = mainArgs.MinZoom; i <= mainArgs.MaxZoom; i++)
                 {
-                    if (worker.CancellationPending || worker.CancellationPending)
+                    if (worker.CancellationPending)
                         break;
 
                     if (_allTilesList != null)
@@ -295,8 +295,7 @@ namespace IrisMobileSync
             string statusText;
             if (!e.Cancelled)
             {
-                DateTime enddate = System.DateTime.Now;
-                TimeSpan duration = enddate.Subtract(DownloadProgressObject.StartTime);
+                TimeSpan duration = System.DateTime.Now.Subtract(DownloadProgressObject.StartTime);
                 statusText = "Map download Completed! " + DurationAsText(duration);
                 OnStageCompleted(e, ProcessStage.FileDownload, statusText);
                 // Processing starts only after a download that was not cancelled.
@@ -465,8 +464,7 @@ namespace IrisMobileSync
             string statusText;
             if (!e.Cancelled)
             {
-                DateTime enddate = System.DateTime.Now;
-                TimeSpan duration = enddate.Subtract(FileMonitorProgressObject.StartTime);
+                TimeSpan duration = System.DateTime.Now.Subtract(FileMonitorProgressObject.StartTime);
                 statusText = "Processing map files completed! " + DurationAsText(duration);
                 OnStageCompleted(e, ProcessStage.FileProcessingMonitor, statusText);
                 // The device copy is chained only after processing that was not cancelled.
@@ -651,8 +649,7 @@ namespace IrisMobileSync
 
         private string DurationAsText()
         {
-            DateTime enddate = System.DateTime.Now;
-            TimeSpan duration = enddate.Subtract(this.m_StartTime);
+            TimeSpan duration = System.DateTime.Now.Subtract(this.m_StartTime);
             return DurationAsText(duration);
         }
 
